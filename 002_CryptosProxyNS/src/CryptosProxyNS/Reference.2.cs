@@ -1,0 +1,4 @@
+namespace CryptosProxyNS {
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "2.0.50727.42")]
+    public delegate void OperationCompletedEventHandler(object sender, OperationCompletedEventArgs e);
+}
