@@ -650,18 +650,23 @@ namespace CryptosClientNS {
 					return;
 				}
 
-				// The session is reopened with the key currently held, not the new one, because
-				// the server must accept the existing admin key before it will change it.
+				// The session is reopened and authenticated with the key currently held, not the
+				// new one, because the server must accept the existing admin key before it will
+				// change it.
 				cryptosProxy = new CryptosProxy(this.strPrivateKey);
 
 				txtServerResponse.Text = cryptosProxy.Connect(txtURL.Text);
 				txtServerResponse.Refresh();
+				if (cryptosProxy.bConnected) {
+					txtServerResponse.Text = cryptosProxy.Authenticate();
+					txtServerResponse.Refresh();
+				}
 
 				String sRetVal = cryptosProxy.Administration_SetKey(strPrivateKey);
 				// The held key and the status label switch to the new key only when the reply
 				// matches this exact text. Any other reply leaves the old key in place, so later
 				// sign-ins still use it.
-				if (sRetVal == "Changed administrative password.") {
+				if (sRetVal == "Changed administration key.") {
 					this.strPrivateKey = strPrivateKey;
 					lblPrivateKeyLoaded.Text = "Private Key Status: Loaded.";
 				}

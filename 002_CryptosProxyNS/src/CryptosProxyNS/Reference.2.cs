@@ -1,4 +1,0 @@
-namespace CryptosProxyNS {
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "2.0.50727.42")]
-    public delegate void OperationCompletedEventHandler(object sender, OperationCompletedEventArgs e);
-}
