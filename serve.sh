@@ -16,7 +16,6 @@ if [ "$site" != "$here/003_CryptosNS" ]; then
 fi
 
 run=$(mktemp -d "${TMPDIR:-/tmp}/cryptos-$port.XXXXXX")
-chmod 755 "$run"
 cat > "$run/nginx.conf" <<CONF
 user $(id -un) $(id -gn);
 pid $run/nginx.pid;

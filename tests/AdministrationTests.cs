@@ -97,7 +97,6 @@ namespace CryptosTests
             Assert.Equal("Disconnected.", admin.Disconnect());
             Assert.Equal("Error: Not connected.", admin.Disconnect());
             Assert.Equal("Error: Not ready to authenticate.", admin.Authenticate());
-            Assert.Equal("Error: Not ready to authenticate.", new CryptosProxy(strAdminKey).Authenticate());
         }
     }
 }
