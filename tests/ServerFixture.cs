@@ -31,18 +31,26 @@ namespace CryptosTests
             listener.Stop();
             Url = "http://127.0.0.1:" + port + "/Cryptos/Cryptos.asmx";
             server = Process.Start(new ProcessStartInfo("bash", "\"" + root + "/serve.sh\" " + port + " \"" + Site + "\"") { UseShellExecute = false });
-            for (int i = 0; ; i++)
+            try
             {
-                try
+                for (int i = 0; ; i++)
                 {
-                    using (WebClient client = new WebClient())
-                        client.DownloadString(Url + "?wsdl");
-                    return;
+                    try
+                    {
+                        using (WebClient client = new WebClient())
+                            client.DownloadString(Url + "?wsdl");
+                        return;
+                    }
+                    catch (WebException) when (i < 120 && !server.HasExited)
+                    {
+                        Thread.Sleep(500);
+                    }
                 }
-                catch (WebException) when (i < 120 && !server.HasExited)
-                {
-                    Thread.Sleep(500);
-                }
+            }
+            catch
+            {
+                Dispose();   // xunit does not dispose a fixture whose constructor failed
+                throw;
             }
         }
 
