@@ -7,7 +7,8 @@
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 port=${1:-7068}
-site=$(mkdir -p "${2:-$here/003_CryptosNS}" && cd "${2:-$here/003_CryptosNS}" && pwd)
+site=${2:-$here/003_CryptosNS}
+site=$(mkdir -p "$site" && cd "$site" && pwd)
 [ -f "$here/003_CryptosNS/bin/Cryptos.dll" ] || { echo "Build first: dotnet build" >&2; exit 1; }
 if [ "$site" != "$here/003_CryptosNS" ]; then
 	mkdir -p "$site/bin"
