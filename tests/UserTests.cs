@@ -39,8 +39,8 @@ namespace CryptosTests
         public void User_AuthenticatesWithTheDecryptedBasePath_WhichTheServerChecks()
         {
             Assert.False(user.bAdministration);
-            Assert.Equal("Created directory.", user.CreateDirectory("inside"));
-            Assert.True(Directory.Exists(Path.Combine(strBasePath, "inside")));
+            Assert.Equal("Created directory.", user.CreateDirectory("Größe"));
+            Assert.True(Directory.Exists(Path.Combine(strBasePath, "Größe")));
 
             string strAccounts = File.ReadAllText(server.AccountsFile);
             int iHash = strAccounts.IndexOf("<BasePathHash>") + "<BasePathHash>".Length;

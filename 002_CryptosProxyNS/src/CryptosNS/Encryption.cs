@@ -64,7 +64,7 @@ namespace CryptosNS {
     /// Daten mit RSA ausschließlich mit Public Key verschlüsseln
     /// </summary>
     public static string RSA_EncryptString( string strSourceData, string strPublicKey ) {
-      return RSA_EncryptBytes( Encoding.ASCII.GetBytes( strSourceData ), strPublicKey );
+      return RSA_EncryptBytes( Encoding.UTF8.GetBytes( strSourceData ), strPublicKey );
     }
 
     /// <summary>
@@ -78,7 +78,7 @@ namespace CryptosNS {
       string decryptString = "";
       Queue decryptQueue = new Queue();
       while ( strSourceData.Length != 0 ) {
-        decryptString = strSourceData.Substring( 0, strSourceData.IndexOf( "=" ) + 1 );
+        decryptString = strSourceData.Substring( 0, Math.Min( strSourceData.Length, ( provider.KeySize / 8 + 2 ) / 3 * 4 ) );   // one Base64 block per key length
         decryptQueue.Enqueue( decryptString );
         strSourceData = strSourceData.Remove( 0, decryptString.Length );
       }
@@ -108,14 +108,14 @@ namespace CryptosNS {
     /// Daten mit RSA ausschließlich mit Private Key entschlüsseln
     /// </summary>
     public static string RSA_DecryptString( string strSourceData, string strPrivateKey ) {
-      return Encoding.ASCII.GetString( RSA_DecryptBytes( strSourceData, strPrivateKey ) );
+      return Encoding.UTF8.GetString( RSA_DecryptBytes( strSourceData, strPrivateKey ) );
     }
 
     /// <summary>
     /// Daten mit RSA signieren (Private Key)
     /// </summary>
     public static string RSA_SignString( string strSourceData, string strPrivateKey ) {
-      return RSA_SignBytes( Encoding.ASCII.GetBytes( strSourceData ), strPrivateKey );
+      return RSA_SignBytes( Encoding.UTF8.GetBytes( strSourceData ), strPrivateKey );
     }
 
     /// <summary>
@@ -150,7 +150,7 @@ namespace CryptosNS {
     /// Daten mit RSA verifizieren (Public Key)
     /// </summary>
     public static bool RSA_VerifyString( string strSignature, string strSourceData, string strPublicKey ) {
-      return RSA_VerifyBytes( strSignature, Encoding.ASCII.GetBytes( strSourceData ), strPublicKey );
+      return RSA_VerifyBytes( strSignature, Encoding.UTF8.GetBytes( strSourceData ), strPublicKey );
     }
 
     /// <summary>
@@ -272,7 +272,7 @@ namespace CryptosNS {
     #endregion
 
     public static string MD5_ComputeHashcodeFromFile( string strFilename ) {
-      FileStream stream = new FileStream( strFilename, FileMode.Open );
+      FileStream stream = new FileStream( strFilename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite );
       MD5CryptoServiceProvider provider = new MD5CryptoServiceProvider();
       byte[] hashcode = provider.ComputeHash( stream );
       stream.Close();

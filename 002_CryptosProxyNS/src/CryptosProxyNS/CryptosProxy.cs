@@ -348,7 +348,7 @@ namespace CryptosProxyNS
                 return strResponse;    // Return received error message
             }
             
-            // Msg is "OK" + '`' + iTotalSegments + '`' + data
+            // Msg is "OK" + '`' + token + '`' + iTotalSegments + '`' + data
             int idx1 = strResponse.IndexOf( '`', 4 );
             int idx2 = strResponse.IndexOf( '`', idx1+1 );
             iTotalSegments = Int32.Parse( strResponse.Substring( idx1+1, idx2-idx1-1 ) );
@@ -648,12 +648,12 @@ namespace CryptosProxyNS
                 return "Read directory returned incorrect file format.";
             }
 
-            string[] substrings = strings[2].Split( '|' );
+            string[] substrings = strings[2].Split( new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries );
             foreach ( string substring in substrings )
             {
                 arraySubdirectories.Add( substring );
             }
-            substrings = strings[3].Split( '|' );
+            substrings = strings[3].Split( new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries );
             foreach ( string substring in substrings )
             {
                 arrayFiles.Add( substring );
