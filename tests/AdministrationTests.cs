@@ -49,22 +49,23 @@ namespace CryptosTests
         public void Accounts_AreCreatedShownEditedAndDeleted()
         {
             CryptosProxy admin = server.Open(strAdminKey);
-            string strAlicePublicKey, strBobPublicKey, strCarolPublicKey;
-            ServerFixture.NewKey(out strAlicePublicKey);
+            string strKeyAccountPublicKey, strBobPublicKey, strCarolPublicKey;
+            ServerFixture.NewKey(out strKeyAccountPublicKey);
             ServerFixture.NewKey(out strBobPublicKey);
             string strCarolKey = ServerFixture.NewKey(out strCarolPublicKey);
             string strCarolPath = Path.Combine(server.Site, "carol");
             Directory.CreateDirectory(strCarolPath);
 
-            Assert.Equal("Created account.", admin.Administration_CreateAccount("alice", strAlicePublicKey, "/srv/alice"));
+            // The name "Key" also stands in the key's tags, which an edit must leave as they are.
+            Assert.Equal("Created account.", admin.Administration_CreateAccount("Key", strKeyAccountPublicKey, "/srv/key"));
             Assert.Equal("Created account.", admin.Administration_CreateAccount("bob", strBobPublicKey, "/srv/bob"));
-            Assert.StartsWith("Error: This account already exists.", admin.Administration_CreateAccount("alice", strAlicePublicKey, "/srv/other"));
+            Assert.StartsWith("Error: This account already exists.", admin.Administration_CreateAccount("Key", strKeyAccountPublicKey, "/srv/other"));
             ArrayList accounts;
             Assert.Equal("Accounts returned.", admin.Administration_ReadAccounts(out accounts));
-            Assert.Equal(new object[] { new[] { "alice", strAlicePublicKey }, new[] { "bob", strBobPublicKey } }, accounts.ToArray());
+            Assert.Equal(new object[] { new[] { "Key", strKeyAccountPublicKey }, new[] { "bob", strBobPublicKey } }, accounts.ToArray());
 
             // The edited account takes the new key and base path: carol can sign in with them.
-            Assert.Equal("Edited account.", admin.Administration_EditAccount("alice", strAlicePublicKey, "carol", strCarolPublicKey, strCarolPath));
+            Assert.Equal("Edited account.", admin.Administration_EditAccount("Key", strKeyAccountPublicKey, "carol", strCarolPublicKey, strCarolPath));
             Assert.False(server.Open(strCarolKey).bAdministration);
 
             Assert.Equal("Deleted account.", admin.Administration_DeleteAccount("bob", strBobPublicKey));

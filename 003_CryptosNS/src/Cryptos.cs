@@ -180,7 +180,7 @@ namespace CryptosNS
 			else if(enumResponseEncryption == EncryptionMethod.RSA)
 				strResponse = Encryption.RSA_EncryptString(strResponse, strClientPublicKey);
 
-			if(strServerPrivateKey.Length != 0) // if server can generate a signature, generate it and return
+			if(strServerPrivateKey != null && strServerPrivateKey.Length != 0) // if server can generate a signature, generate it and return
 				strResponseSignature = Encryption.RSA_SignString(strResponse, strServerPrivateKey);
 			return bSucceeded;
 		}
@@ -399,13 +399,19 @@ namespace CryptosNS
 
 			int iBytesToRead = (int)System.Math.Min(fi.Length - lOffset, 65536);
 
-			System.IO.FileStream fs = System.IO.File.Open(strPath, System.IO.FileMode.Open);
-			fs.Seek(lOffset, System.IO.SeekOrigin.Begin);
+			System.IO.FileStream fs = System.IO.File.OpenRead(strPath);
 			byte [] bytes = new byte[iBytesToRead];
-			fs.Read(bytes, 0, iBytesToRead);
-			fs.Close();
+			try
+			{
+				fs.Seek(lOffset, System.IO.SeekOrigin.Begin);
+				fs.Read(bytes, 0, iBytesToRead);
+			}
+			finally
+			{
+				fs.Close();
+			}
 
-			strResponse = "OK`" + new Random().Next() + "`" + ((fi.Length / 65536) + 1) + "`" + System.Convert.ToBase64String(bytes);
+			strResponse = "OK`" + new Random().Next() + "`" + (((fi.Length - 1) / 65536) + 1) + "`" + System.Convert.ToBase64String(bytes);
 			enumResponseEncryption = EncryptionMethod.Rinjdael;
 		}
 
@@ -423,6 +429,7 @@ namespace CryptosNS
 
 			bool bAppend = strParts[3] == "y" ? true : false;
 			strParts[2] = GetBasePath((string)Session["strBasePath"], strParts[2]);
+			byte [] bytes = System.Convert.FromBase64String(strParts[4]);
 
 			if(false == bAppend && System.IO.File.Exists(strParts[2]) == true)
 			{
@@ -431,7 +438,6 @@ namespace CryptosNS
 					throw new Exception("File already exists and couldn't be erased.`" + new Random().Next());
 			}
 			System.IO.FileStream fs = System.IO.File.Open(strParts[2], (bAppend == false ? System.IO.FileMode.Create : System.IO.FileMode.Append));
-			byte [] bytes = System.Convert.FromBase64String(strParts[4]);
 			fs.Write(bytes, 0, bytes.Length);
 			fs.Close();
 
@@ -784,7 +790,7 @@ namespace CryptosNS
 				{
 					string strNewEncryptedPath = Encryption.RSA_EncryptString(strParts[6].Trim().PadRight(255, ' '), strParts[5]);
 					string strNewHashedPath = Encryption.MD5_ComputeHashcodeFromString(strParts[6].Trim());
-					strAccounts = strAccounts.Replace(m.Groups[0].Value, m.Groups[0].Value.Replace(m.Groups[1].Value, strParts[4]).Replace(m.Groups[2].Value, strParts[5]).Replace(m.Groups[3].Value, strNewEncryptedPath).Replace(m.Groups[4].Value, strNewHashedPath));
+					strAccounts = strAccounts.Replace(m.Groups[0].Value, m.Groups[0].Value.Replace("<Name>" + m.Groups[1].Value + "</Name>", "<Name>" + strParts[4] + "</Name>").Replace(m.Groups[2].Value, strParts[5]).Replace("<BasePath>" + m.Groups[3].Value + "</BasePath>", "<BasePath>" + strNewEncryptedPath + "</BasePath>").Replace("<BasePathHash>" + m.Groups[4].Value + "</BasePathHash>", "<BasePathHash>" + strNewHashedPath + "</BasePathHash>"));
 					bExists = true;
 				}
 			}
