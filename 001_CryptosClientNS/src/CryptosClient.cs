@@ -503,10 +503,10 @@ namespace CryptosClientNS {
 					return;
 				}
 
-				// The same dialog object is reused for choosing where to save. Since it is an open
-				// dialog, the user picks an existing file, and that file's contents are replaced.
-				openFileDialog.Title = "Save Public Key";
-				if (openFileDialog.ShowDialog() == DialogResult.OK) {
+				// A save dialog chooses where the public key goes, so a new file name can be given.
+				SaveFileDialog saveFileDialog = new SaveFileDialog();
+				saveFileDialog.Title = "Save Public Key";
+				if (saveFileDialog.ShowDialog() == DialogResult.OK) {
 					// A null result means no public key could be derived, and nothing is written.
 					String strPublicKey = Encryption.RSA_ExtractPublicKeyFromPrivateKey(strPrivateKey);
 					if (strPublicKey == null) {
@@ -514,7 +514,7 @@ namespace CryptosClientNS {
 						return;
 					}
 
-					StreamWriter sw = new StreamWriter(openFileDialog.FileName);
+					StreamWriter sw = new StreamWriter(saveFileDialog.FileName);
 					sw.Write(strPublicKey);
 					sw.Close();
 
@@ -570,16 +570,16 @@ namespace CryptosClientNS {
 
 			if (openFileDialog.ShowDialog() == DialogResult.OK) {
 				StreamReader sr = new StreamReader(openFileDialog.FileName);
-				strPrivateKey = sr.ReadToEnd();
+				String strKey = sr.ReadToEnd();
 				sr.Close();
 
-				// The field is assigned before it is checked, so an invalid file still replaces
-				// the held key even though the label says not loaded.
-				if (!Encryption.RSA_VerifyKey(strPrivateKey)) {
+				// The key is held only once it is checked, so an invalid file leaves the held key
+				// and the status label as they were.
+				if (!Encryption.RSA_VerifyKey(strKey)) {
 					MessageBox.Show("Error: This file does not contain a valid private key.");
-					lblPrivateKeyLoaded.Text = "Private Key Status: Not Loaded.";
 					return;
 				} else {
+					strPrivateKey = strKey;
 					lblPrivateKeyLoaded.Text = "Private Key Status: Loaded.";
 				}
 			}
@@ -882,6 +882,10 @@ namespace CryptosClientNS {
 				QuestionMessageBox qmb = new QuestionMessageBox("Input name of destination file:");
 				if (qmb.ShowDialog() == DialogResult.OK) {
 					FileInfo fi = new FileInfo(openFileDialog.FileName);
+					// An empty file has no segments, so it is sent whole.
+					if (fi.Length == 0) {
+						txtServerResponse.Text = cryptosProxy.WriteFile(openFileDialog.FileName, qmb.strAnswer);
+					}
 					// Offsets step by 65536 bytes from 0 while below the file length, so a
 					// 100000-byte file is sent as two calls, at offsets 0 and 65536, with the last
 					// one carrying the remaining 34464 bytes.
@@ -889,7 +893,7 @@ namespace CryptosClientNS {
 						String serverResponse = cryptosProxy.WriteFileSegment(openFileDialog.FileName, i, 65536, qmb.strAnswer);
 						// The segment number is the offset divided by 65536 plus one, so offset
 						// 65536 is shown as segment 2.
-						txtServerResponse.Text = "Sent segment " + (i / 65536L + 1) + " of " + (fi.Length / 65536L + 1) + ":\r\n" + serverResponse;
+						txtServerResponse.Text = "Sent segment " + (i / 65536L + 1) + " of " + ((fi.Length - 1) / 65536L + 1) + ":\r\n" + serverResponse;
 						txtServerResponse.Refresh();
 					}
 				}
