@@ -92,6 +92,17 @@ namespace CryptosTests
         }
 
         [Fact]
+        public void Commands_ReturnAnError_WhenTheServerHasStopped()
+        {
+            ServerFixture stopped = new ServerFixture();
+            stopped.WriteAccounts(strAdminPublicKey);
+            CryptosProxy admin = stopped.Open(strAdminKey);
+            stopped.Dispose();
+            ArrayList accounts;
+            Assert.StartsWith("Error: ", admin.Administration_ReadAccounts(out accounts));
+        }
+
+        [Fact]
         public void Disconnect_EndsTheSession_AndAProxyNotConnectedRefusesToAuthenticateOrDisconnect()
         {
             CryptosProxy admin = server.Open(strAdminKey);

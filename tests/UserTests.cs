@@ -114,6 +114,14 @@ namespace CryptosTests
         }
 
         [Fact]
+        public void Commands_ReturnAnError_WhenTheServerHoldsNoSession()
+        {
+            Assert.Equal("Disconnected.", user.Disconnect());
+            ArrayList subdirectories, files;
+            Assert.Equal("Error: Server response was not properly signed.", user.ReadDirectory("", out subdirectories, out files));
+        }
+
+        [Fact]
         public void Commands_AreRefusedInTheOtherKindOfSession()
         {
             ArrayList accounts, subdirectories, files;

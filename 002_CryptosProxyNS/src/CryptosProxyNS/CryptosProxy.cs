@@ -734,10 +734,19 @@ namespace CryptosProxyNS
             EncryptionMethod enumResponseEncryption;
 
             // Send to the server
-            bool bSuccess = cryptos.Operation( strData, strSignature, enumMessageEncryption, out strServerResponse, out strResponseSignature, out enumResponseEncryption );
+            bool bSuccess;
+            try
+            {
+                bSuccess = cryptos.Operation( strData, strSignature, enumMessageEncryption, out strServerResponse, out strResponseSignature, out enumResponseEncryption );
+            }
+            catch ( System.Exception e )
+            {
+                strServerResponse = "Error: " + e.Message;
+                return false;
+            }
 
             // Validate Response
-            if ( !Encryption.RSA_VerifyString( strResponseSignature, strServerResponse, strServerPublicKey ) )
+            if ( strResponseSignature.Length == 0 || !Encryption.RSA_VerifyString( strResponseSignature, strServerResponse, strServerPublicKey ) )
             {
                 strServerResponse = "Error: Server response was not properly signed.";
                 return false;
