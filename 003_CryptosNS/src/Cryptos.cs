@@ -411,6 +411,7 @@ namespace CryptosNS
 				fs.Close();
 			}
 
+			// the count of 64k blocks, at least one, so that an empty file is read as one empty block
 			strResponse = "OK`" + new Random().Next() + "`" + (((fi.Length - 1) / 65536) + 1) + "`" + System.Convert.ToBase64String(bytes);
 			enumResponseEncryption = EncryptionMethod.Rinjdael;
 		}
