@@ -1,19 +1,19 @@
 #!/usr/bin/env bash
 # Serves the built web service: nginx on 127.0.0.1:PORT passes every request to
 # fastcgi-mono-server4, which hosts the site folder as the application /Cryptos.
-# Usage: ./serve.sh [PORT [SITE]]   (defaults: 7068 and 003_CryptosNS, the build's own folder)
-# A SITE other than 003_CryptosNS gets Cryptos.asmx and bin/Cryptos.dll copied into it.
+# Usage: ./serve.sh [PORT [SITE]]   (defaults: 7068 and CryptosNS, the build's own folder)
+# A SITE other than CryptosNS gets Cryptos.asmx and bin/Cryptos.dll copied into it.
 # "Cryptos Accounts.xml" is read from SITE. Runs until it is stopped (Ctrl+C or SIGTERM).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 port=${1:-7068}
-site=${2:-$here/003_CryptosNS}
+site=${2:-$here/CryptosNS}
 site=$(mkdir -p "$site" && cd "$site" && pwd)
-[ -f "$here/003_CryptosNS/bin/Cryptos.dll" ] || { echo "Build first: dotnet build" >&2; exit 1; }
-if [ "$site" != "$here/003_CryptosNS" ]; then
+[ -f "$here/CryptosNS/bin/Cryptos.dll" ] || { echo "Build first: dotnet build" >&2; exit 1; }
+if [ "$site" != "$here/CryptosNS" ]; then
 	mkdir -p "$site/bin"
-	cp "$here/003_CryptosNS/Cryptos.asmx" "$site/"
-	cp "$here/003_CryptosNS/bin/Cryptos.dll" "$site/bin/"
+	cp "$here/CryptosNS/Cryptos.asmx" "$site/"
+	cp "$here/CryptosNS/bin/Cryptos.dll" "$site/bin/"
 fi
 
 run=$(mktemp -d "${TMPDIR:-/tmp}/cryptos-$port.XXXXXX")
