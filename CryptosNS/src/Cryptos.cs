@@ -191,7 +191,7 @@ namespace CryptosNS
 
 			// "Begin`[client version number]`[RSA public key]"
 			// signature is required
-			// returns OK`[administration]`[server public key]`[Rinjdael session password]`[challenge]`[encrypted base path]
+			// returns OK`[administration]`[server public key]`[Rijndael session password]`[challenge]`[encrypted base path]
 
 			string pub, pri;
 			bool bAdministration = false;
@@ -393,7 +393,7 @@ namespace CryptosNS
 				throw new Exception("File does not exist.`" + new Random().Next());
 
 			System.IO.FileInfo fi = new System.IO.FileInfo(strPath);
-			long lOffset = (long)((double)65536 * double.Parse(strParts[3]));
+			long lOffset = (long)(65536 * double.Parse(strParts[3]));
 			if(fi.Length < lOffset)
 				throw new Exception("File is not long enough to read segment " + strParts[3] + ".`" + new Random().Next());
 
