@@ -177,7 +177,7 @@ namespace CryptosProxyNS
                 return "Error: Not connected.";
             }
             
-            string strReply; ;
+            string strReply;
             if ( SendMessage( "Disconnect", EncryptionMethod.RSA, out strReply ) == false )
             {
                 return strReply;   // Return error message
