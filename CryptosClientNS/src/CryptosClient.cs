@@ -23,7 +23,7 @@ namespace CryptosClientNS {
 		private System.Windows.Forms.TextBox txtServerResponse;
 		private System.Windows.Forms.Button btnLoadPrivateKey;
 		private System.Windows.Forms.TextBox txtURL;
-		private System.Windows.Forms.Label label6;
+		private System.Windows.Forms.Label lblURL;
 		private System.Windows.Forms.Button btnCopyFile;
 		private System.Windows.Forms.Button btnSetAdminPassword;
 		private System.Windows.Forms.Button btnCreateAccount;
@@ -69,7 +69,7 @@ namespace CryptosClientNS {
 			this.txtServerResponse = new System.Windows.Forms.TextBox();
 			this.btnLoadPrivateKey = new System.Windows.Forms.Button();
 			this.txtURL = new System.Windows.Forms.TextBox();
-			this.label6 = new System.Windows.Forms.Label();
+			this.lblURL = new System.Windows.Forms.Label();
 			this.btnCopyFile = new System.Windows.Forms.Button();
 			this.btnSetAdminPassword = new System.Windows.Forms.Button();
 			this.btnCreateAccount = new System.Windows.Forms.Button();
@@ -221,13 +221,13 @@ namespace CryptosClientNS {
 			this.txtURL.Size = new System.Drawing.Size(254, 20);
 			this.txtURL.TabIndex = 3;
 
-			// label6
-			this.label6.AutoSize = true;
-			this.label6.Location = new System.Drawing.Point(6, 50);
-			this.label6.Name = "label6";
-			this.label6.Size = new System.Drawing.Size(67, 13);
-			this.label6.TabIndex = 2;
-			this.label6.Text = "Cryptos URL";
+			// lblURL
+			this.lblURL.AutoSize = true;
+			this.lblURL.Location = new System.Drawing.Point(6, 50);
+			this.lblURL.Name = "lblURL";
+			this.lblURL.Size = new System.Drawing.Size(67, 13);
+			this.lblURL.TabIndex = 2;
+			this.lblURL.Text = "Cryptos URL";
 
 			// btnCopyFile
 			this.btnCopyFile.Enabled = false;
@@ -323,7 +323,7 @@ namespace CryptosClientNS {
 			this.groupCryptosServerConnectionFunctions.Controls.Add(this.lblPrivateKeyLoaded);
 			this.groupCryptosServerConnectionFunctions.Controls.Add(this.btnLoadPrivateKey);
 			this.groupCryptosServerConnectionFunctions.Controls.Add(this.txtURL);
-			this.groupCryptosServerConnectionFunctions.Controls.Add(this.label6);
+			this.groupCryptosServerConnectionFunctions.Controls.Add(this.lblURL);
 			this.groupCryptosServerConnectionFunctions.Controls.Add(this.btnDisconnect);
 			this.groupCryptosServerConnectionFunctions.Controls.Add(this.btnConnect);
 			this.groupCryptosServerConnectionFunctions.FlatStyle = System.Windows.Forms.FlatStyle.System;
@@ -451,12 +451,10 @@ namespace CryptosClientNS {
 		private String strPrivateKey = "";
 
 		private void btnGenerateKeys_Click(object sender, System.EventArgs e) {
-			String strPublicKey, strAdminPrivateKey;
-			Encryption.RSA_GenerateKeys(out strPublicKey, out strAdminPrivateKey);
-
+			String strPublicKey;
 			// The newly made private key becomes the held key right away, so a later connect uses
 			// it without loading it from a file.
-			strPrivateKey = strAdminPrivateKey;
+			Encryption.RSA_GenerateKeys(out strPublicKey, out strPrivateKey);
 
 			// An empty private key is treated as a failed generation, and no save dialogs are
 			// shown.
